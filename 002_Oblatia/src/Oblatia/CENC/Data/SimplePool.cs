@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 
 using Oblatia.CENC.Model;
-using Oblatia.CENC.Resources;
 
 using CENC.Data;
 
