@@ -1,4 +1,4 @@
-using CENC.Application.Application;
+using CENC.Data;
 using Oblatia.CENC.Application.Application;
 using Oblatia.CENC.Application.Connections;
 using Oblatia.CENC.Application.MessageHandlers;

@@ -4,7 +4,6 @@ using Oblatia.CENC.Application.Sessions;
 using Oblatia.CENC.Domain;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Exceptions;
-using Oblatia.CENC.Domain.Loggers;
 using Oblatia.CENC.Logger;
 using Microsoft.Extensions.DependencyInjection;
 using System;

@@ -55,7 +55,7 @@ public abstract class CENCApplicationBase<TContext, TMessage> : IApplication<TCo
             // Any other result, such as DefaultNoResponseResult, sends nothing.
             if (result is IResponseResult<TMessage> response)
             {
-                await requestDelegate.OnRequest(applicationContext, response.Response);
+                await requestDelegate.OnResponse(applicationContext, response.Response);
                 applicationContext.LastSentMessageDateTime = _clock.Now;
                 // The connection can close while the request is being handled. In that case the
                 // reply is dropped and only logged.

@@ -45,8 +45,7 @@ public class DeviceOnIdleHandler
 
     public async Task OnIdle(DateTime now, DeviceSessionContext deviceSessionContext)
     {
-        // True only when more than 60 seconds passed since the previous call. _lastAction is reset
-        // on every call, even when the call is skipped.
+        // True only when more than 60 seconds passed since the last call that was not skipped.
         var actionTime = now - _lastAction > TimeSpan.FromSeconds(60);
         var shoulSkip = !actionTime || deviceSessionContext.ProtocolVersion == ProtocolVersion.Unhandled ||
                         !deviceSessionContext.IsInfAccepted ||
@@ -71,9 +70,9 @@ public class DeviceOnIdleHandler
         var shouldSendQst = actionTime && _useQst &&
                             deviceSessionContext.ProtocolVersion.IsSupportRSP() &&
                             now - _lastQstRequest > _qstInterval;
-        _lastAction = now;
         if (shoulSkip)
             return;
+        _lastAction = now;
         // At most one action runs per call, in this order: ping, close, time sync, QST.
         if (shouldPing)
         {

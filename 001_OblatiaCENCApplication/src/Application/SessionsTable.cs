@@ -20,10 +20,25 @@ public class SessionsTable<T> where T : class, ISessionContext
 
     public IEnumerable<T> Sessions => _sessions.Values;
 
+    public IEnumerable<T> GetSessions() => _sessions.Values;
+
 
     public bool IsHold(Guid id) => _sessions.ContainsKey(id);
     /// <summary>
     /// Concurrent map, so sessions can be held and removed from several connections at once.
     /// </summary>
     private ConcurrentDictionary<Guid, T> _sessions = new();
+}
+
+public static class DeviceSessionsTableExtensions
+{
+    /// <summary>
+    /// A held session of the device with that serial number.
+    /// </summary>
+    public static bool TryGetValue(this SessionsTable<DeviceSessionContext> table, string serialNumber,
+        out DeviceSessionContext session)
+    {
+        session = table.Sessions.FirstOrDefault(x => x.SerialNumber == serialNumber)!;
+        return session != null;
+    }
 }

@@ -61,6 +61,6 @@ namespace Oblatia.CENC.Application.Connections
         public void Dispose() { }
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
         public ValueTask StartAsync() => ValueTask.CompletedTask;
-        public (long send, long recevied) GetStatistic() => (0, 0);
+        public (long TotalSend, long TotalReceived) GetStatistic() => (0, 0);
     }
 }

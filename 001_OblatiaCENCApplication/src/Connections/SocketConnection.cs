@@ -66,7 +66,7 @@ namespace Oblatia.CENC.Application.Connections
         /// Reads and resets the counters atomically, so each call returns only the traffic since
         /// the previous call.
         /// </summary>
-        public (long send, long recevied) GetStatistic()
+        public (long TotalSend, long TotalReceived) GetStatistic()
         {
             long recevied = Interlocked.Exchange(ref _totalReceived, 0);
             long send = Interlocked.Exchange(ref _totalSend, 0); ;
@@ -81,8 +81,8 @@ namespace Oblatia.CENC.Application.Connections
             Exception error = null;
             try
             {
-                var receiving = RunReceive();
-                var sending = RunSend();
+                var receiving = ProcessReceive().AsTask();
+                var sending = ProcessSend();
 
                 var trigger = await Task.WhenAny(receiving, sending).ConfigureAwait(false);
 
@@ -104,8 +104,10 @@ namespace Oblatia.CENC.Application.Connections
             finally
             {
                 await _pipePair.Application.Input.CompleteAsync(error).ConfigureAwait(false);
+                await Input.CompleteAsync(error).ConfigureAwait(false);
 
                 _socket?.Dispose();
+                FireConnectionClosed();
             }
         }
 
@@ -200,6 +202,8 @@ namespace Oblatia.CENC.Application.Connections
                     break;
                 }
             }
+            // The peer closed: the consumer's reader sees the end of the stream.
+            await Input.CompleteAsync().ConfigureAwait(false);
         }
         #endregion Start Section
 

@@ -6,11 +6,6 @@ using System.Net.Sockets;
 
 namespace Oblatia.CENC.Application.Connections
 {
-    public interface ISocketConnectionFactory
-    {
-        IConnection Create(Socket socket);
-    }
-
     internal static class Extensions
     {
         public static bool IsConnectionResetError(this SocketError errorCode)

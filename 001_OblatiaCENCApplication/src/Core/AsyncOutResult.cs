@@ -12,6 +12,8 @@ namespace Oblatia.CENC.Application.Core
         public AsyncOutResult(TOperationResult result, TOutData data) =>
                 (Result, Data) = (result, data);
 
+        public void Deconstruct(out TOperationResult result, out TOutData data) => (result, data) = (Result, Data);
+
         public static implicit operator AsyncOutResult<TOperationResult, TOutData>((TOperationResult, TOutData) tuple) =>
             new AsyncOutResult<TOperationResult, TOutData>(tuple.Item1, tuple.Item2);
     }

@@ -1,4 +1,3 @@
-using Oblatia.CENC.Application.Stream;
 using Oblatia.CENC.Domain;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Entities;

@@ -1,5 +1,4 @@
 using Oblatia.CENC.Domain.Entities;
-using Oblatia.CENC.Domain.ValueObjects;
 
 namespace Oblatia.CENC.Application.Services;
 

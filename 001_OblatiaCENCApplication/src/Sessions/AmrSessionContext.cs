@@ -63,7 +63,7 @@ namespace Oblatia.CENC.Application.Sessions
                 {
                     ReadOnlyMemory<byte> memory = ready.AsMemory();
                     ICENCMessage? message = new AmrMessage();
-                    _filter(ref memory, ref message);
+                    _filter.Invoke(ref memory, ref message);
                     // The handler chain may replace the message instance; the cast assumes it
                     // still yields an AmrMessage.
                     result = (AmrMessage)message;

@@ -53,7 +53,7 @@ namespace Oblatia.CENC.Application.Sessions
             _journal = journalCode;
         }
 
-        public async Task Send<T>(T message, CancellationToken cancellationToken) where T : IMessage
+        public async Task Send<T>(T message, CancellationToken cancellationToken = default) where T : IMessage
         {
             ThrowIfConnectionNotBinded();
             // A session that is bound but disconnected throws rather than writing to a completed

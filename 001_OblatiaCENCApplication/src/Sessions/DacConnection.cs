@@ -1,6 +1,5 @@
 using Oblatia.CENC.Application.Connections;
 using Oblatia.CENC.Application.Messages;
-using Oblatia.CENC.Application.Stream;
 using Oblatia.CENC.Application.Utils;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Extensions;

@@ -59,10 +59,10 @@ namespace Oblatia.CENC.Application.Sessions
                     // A one-byte frame is a short message with its own constructor; longer frames
                     // are filled in by the handler chain.
                     ICENCMessage? message = ready.Length == 1 ?
-                        DeviceMessage.CreateShort(ready[0]) : new DeviceMessage();
+                        DeviceMessage.CreateShort(ready[0]) : new DeviceMessage { CryptoInfo = CryptoInfo };
                     // A null result means the frame was rejected; parsing goes on with the next
                     // bytes.
-                    if (_filter(ref memory, ref message) is not null)
+                    if (_filter.Invoke(ref memory, ref message) is not null)
                     {
                         isMessageRecognized = true;
                         deviceMessage = message as DeviceMessage;

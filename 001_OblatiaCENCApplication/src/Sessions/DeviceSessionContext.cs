@@ -5,6 +5,8 @@ using Oblatia.CENC.Application.ProtocolMessageStack;
 using Oblatia.CENC.Crypto;
 using Oblatia.CENC.Domain;
 using Oblatia.CENC.Domain.Daemon;
+using Oblatia.CENC.Domain.Entities;
+using Oblatia.CENC.Application.Utils;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Logger;
 using System;
@@ -148,6 +150,51 @@ namespace Oblatia.CENC.Application.Sessions
         public bool MonitorBound { get; set; } = false;
 
         public bool Counted { get; internal set; } = false;
+
+        /// <summary>
+        /// A session that stands in for another connection of the same device.
+        /// </summary>
+        public bool IsSlave { get; set; }
+
+        public ConnectionStatus ConnectionStatus { get; private set; }
+
+        private Device? _dbDevice;
+
+        /// <summary>
+        /// The device's row; setting it takes over its identifiers, addresses and times.
+        /// </summary>
+        public Device? DbDevice
+        {
+            get => _dbDevice;
+            set
+            {
+                _dbDevice = value;
+                if (value == null)
+                    return;
+                IdInDatabase = value.ID;
+                ATID = value.ATID;
+                SystemAddress = value.SystemAddress;
+                DirectAccessPort = value.DirectAccessPort;
+                DeviceTypeId = value.DeviceTypeID;
+                RegistrationDateTime = value.RegistrationDateTime;
+                LastConfigurationChanged = value.LastConfigurationChange;
+            }
+        }
+
+        public void ChangeConnectionStatus(ConnectionStatus status)
+        {
+            Log(JournalLevelCode.Info, $"Connection status {ConnectionStatus} -> {status}");
+            ConnectionStatus = status;
+        }
+
+        /// <summary>
+        /// A NAK for the message; td says why, in the session journal.
+        /// </summary>
+        public DeviceMessage CreateNACK(DeviceMessage message, string td)
+        {
+            Log(JournalLevelCode.Warning, $"NAK: {td}");
+            return DeviceMessageCreator.CreateNak(message.SystemAddress, CryptoInfo, message.Crc16);
+        }
 
 
         /// <summary>

@@ -188,7 +188,7 @@ namespace Oblatia.CENC.Application.Utils
         /// <param name="crc16"></param>
         /// <param name="errors"></param>
         /// <returns></returns>
-        public static DeviceMessage CreateNak(uint systemAddress, CryptoInfo crypto, UInt16 crc16, DeviceErrorCode[] errors)
+        public static DeviceMessage CreateNak(uint systemAddress, CryptoInfo crypto, UInt16 crc16, params DeviceErrorCode[] errors)
         {
             var retValue = BuildBaseRespMessage(systemAddress, crypto, crc16);
 

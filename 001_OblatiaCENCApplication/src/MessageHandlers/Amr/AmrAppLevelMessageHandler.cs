@@ -3,12 +3,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using CENC.Data;
 using Oblatia.CENC.Domain;
-using Oblatia.CENC.Domain.Configrations;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Entities;
 using Oblatia.CENC.Domain.Exceptions;
 using Oblatia.CENC.Domain.Extensions;
-using Oblatia.CENC.Domain.Models;
 using Oblatia.CENC.Domain.Registers;
 using Oblatia.CENC.Logger;
 using Oblatia.CENC.Application.Application;
@@ -17,7 +15,6 @@ using Oblatia.CENC.Application.Services;
 using Oblatia.CENC.Application.Services.Registers;
 using Oblatia.CENC.Application.Sessions;
 using Oblatia.CENC.Application.Utils;
-using Oblatia.CENC.Application.Utils.Constants;
 using System.Net.Sockets;
 using DeviceMessageExtension = Oblatia.CENC.Application.Utils.DeviceMessageExtension;
 using AmrMessageCreator = Oblatia.CENC.Application.Utils.AmrMessageCreator;
@@ -234,10 +231,10 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
             var journalCode = journalType switch
             {
                 JournalCode.START => "CENC.Start",
-                JournalCode.CONFIG => "CENC.Confg",
+                JournalCode.CONFIG => "CENC.Config",
                 JournalCode.ERROR => "CENC.Errors",
                 JournalCode.AMR => "CENC.Amr",
-                JournalCode.DEVICE => "CENC.Devices",
+                JournalCode.DEVICE => "CENC.Device",
                 _ => throw new CENCException(AmrErrorCode.INVALID_REQUEST)
             };
 
@@ -445,11 +442,11 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
             bool isBoolTrue = false;
             switch (jurnalCode)
             {
-                case (byte)JournalCode.START: isBoolTrue = config.Start != 255; break;
-                case (byte)JournalCode.CONFIG: isBoolTrue = config.Config != 255; break;
-                case (byte)JournalCode.ERROR: isBoolTrue = config.Config != 255; break;
-                case (byte)JournalCode.AMR: isBoolTrue = config.Config != 255; break;
-                case (byte)JournalCode.DEVICE: isBoolTrue = config.Config != 255; break;
+                case (byte)JournalCode.START: isBoolTrue = config.Start != (JournalLevelCode)255; break;
+                case (byte)JournalCode.CONFIG: isBoolTrue = config.Config != (JournalLevelCode)255; break;
+                case (byte)JournalCode.ERROR: isBoolTrue = config.Errors != (JournalLevelCode)255; break;
+                case (byte)JournalCode.AMR: isBoolTrue = config.AMR != (JournalLevelCode)255; break;
+                case (byte)JournalCode.DEVICE: isBoolTrue = config.Device != (JournalLevelCode)255; break;
             }
 
             return AmrMessageCreator.AMRCreateACK(message, new byte[] { isBoolTrue ? (byte)0x01 : (byte)0x00 });

@@ -1,14 +1,11 @@
 using Oblatia.CENC.Application.Application;
 using Oblatia.CENC.Application.Messages;
 using Oblatia.CENC.Application.Sessions;
-using Oblatia.CENC.Application.Statistic;
 using Oblatia.CENC.Crypto;
 using Oblatia.CENC.Domain;
-using Oblatia.CENC.Domain.Concrete;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Exceptions;
 using Oblatia.CENC.Domain.Extensions;
-using Oblatia.CENC.Domain.Models;
 using System;
 using System.Threading.Tasks;
 

@@ -2,6 +2,7 @@ using Oblatia.CENC.Application.Application;
 using Oblatia.CENC.Application.Connections;
 using Oblatia.CENC.Application.Messages;
 using Oblatia.CENC.Application.Sessions;
+using Oblatia.CENC.Application.Utils;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Exceptions;
 using Oblatia.CENC.Domain.Extensions;

@@ -3,11 +3,8 @@ using Oblatia.CENC.Application.Messages;
 using Oblatia.CENC.Application.Sessions;
 using Oblatia.CENC.Application.Utils;
 using Oblatia.CENC.Domain;
-using Oblatia.CENC.Domain.Concrete;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Exceptions;
-using Oblatia.CENC.Domain.Fields;
-using Oblatia.CENC.Domain.Models;
 
 using System;
 using System.Threading.Tasks;

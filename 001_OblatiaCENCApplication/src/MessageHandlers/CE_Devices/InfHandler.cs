@@ -12,7 +12,6 @@ using Oblatia.CENC.Application.Services;
 using Oblatia.CENC.Application.Sessions;
 using Oblatia.CENC.Application.Utils;
 using Oblatia.CENC.Domain;
-using Oblatia.CENC.Domain.Constants;
 using Oblatia.CENC.Domain.Daemon;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Entities;
@@ -91,7 +90,7 @@ public class InfHandler : IDeviceMessageHandler
 
     private async Task<DeviceMessage> OnStandardInf(DeviceSessionContext session, DeviceMessage message)
     {
-        var request = _parser.ParseInf(message);
+        var request = _parser.ParseRequestInf(message.Type, message.AppLevelPayload);
 
         var (res, newDevice) = _isAutoRegistrationAllowed ? await TryRegisterDevice(request) : new AsyncOutResult<bool, Device>(false, null);
 
@@ -110,8 +109,6 @@ public class InfHandler : IDeviceMessageHandler
         }
         
         ApplyRequestDataToContext(session, request);
-
-        DeviceMessage response = CreateACK(session, message);
 
         session.IsInfAccepted = request.ProtocolVersion == ProtocolVersion.V_1_025;
 
@@ -156,7 +153,8 @@ public class InfHandler : IDeviceMessageHandler
             session.ChangeConnectionStatus(ConnectionStatus.Authorized);
         }
 
-        return response;
+        // Built once the session has its device, so the ACK carries its system address.
+        return CreateACK(session, message);
     }
 
 
@@ -174,7 +172,7 @@ public class InfHandler : IDeviceMessageHandler
     private static void ApplyRequestDataToContext(DeviceSessionContext session, InfRequest request)
     {
         session.ProtocolVersion = request.ProtocolVersion;
-        session.DisconnectionTimeout = request.DeviceConnectionControllTimeInSeconds;
+        session.DisconnectionTimeout = (ulong)request.DeviceConnectionControllTimeInSeconds;
         session.DeviceTimeReceivedInINF = request.Time.ToDateTime().GetValueOrDefault();
         session.DeviceTags = request.MessageTags;
         session.SerialNumber = request.MessageTags[InfTags.SerialNumber];

@@ -6,7 +6,6 @@ using Oblatia.CENC.Application.Application;
 using Oblatia.CENC.Application.Messages;
 using Oblatia.CENC.Application.Sessions;
 using Oblatia.CENC.Domain;
-using Oblatia.CENC.Domain.Constants;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Extensions;
 using Oblatia.CENC.Logger;

@@ -6,15 +6,11 @@ using Oblatia.CENC.Application.Messages;
 using Oblatia.CENC.Application.Core;
 using Oblatia.CENC.Application.Sessions;
 using Oblatia.CENC.Domain;
-using Oblatia.CENC.Domain.Constants;
 using Oblatia.CENC.Domain.Dictionaries;
 using Oblatia.CENC.Domain.Entities;
 using Oblatia.CENC.Domain.Extensions;
-using Oblatia.CENC.Domain.Messages;
 using Oblatia.CENC.Logger;
 using Exception = System.Exception;
-using RspRequest = Oblatia.CENC.Application.Utils.RspRequest;
-using RspStatus = Oblatia.CENC.Domain.Dictionaries.RspStatus;
 using Oblatia.CENC.Application.Utils;
 using Oblatia.CENC.Domain.Exceptions;
 using Microsoft.Extensions.Configuration;
@@ -22,6 +18,19 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Oblatia.CENC.Application.MessageHandlers.CE_Devices;
 
+/// <summary>
+/// RSP and the device reports (E204, E206, SSM, EGROST): their tag=value pairs join the session's
+/// tags, and the device gets an ACK.
+/// </summary>
 public class RspHandler : IDeviceMessageHandler
 {
+    ///<inheritdoc />
+    public Task<ICENCActionResult> HandleMessage(DeviceSessionContext session, DeviceMessage message,
+        IAppLevelHandler<DeviceSessionContext, DeviceMessage> next = null)
+    {
+        var offset = 0;
+        foreach (var tag in InfParser.ParseInfKeyValueInfString(message.AppLevelPayload, ref offset))
+            session.DeviceTags[tag.Key] = tag.Value;
+        return Task.FromResult<ICENCActionResult>(new DefaultResponseMessageResult<DeviceMessage>(message.CreateACK(session)));
+    }
 }

@@ -26,4 +26,6 @@ public class DeviceData
     public DateTime LastConnectionTime { get; set; }
     public DateTime LastConfigurationChange { get; set; }
     public ProtocolVersion ProtocolVersion { get; set; }
+
+    public static implicit operator DeviceData(Entities.Device device) => device.CreateDeviceDto();
 }

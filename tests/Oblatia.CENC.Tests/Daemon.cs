@@ -1,0 +1,82 @@
+using System.Net.Sockets;
+using CENC.Data;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Oblatia.CENC.Application;
+using Oblatia.CENC.Infrastructure.Time;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Oblatia.CENC.Tests;
+
+/// <summary>
+/// The daemon as Program builds it, on its own database, ports and journal.
+/// </summary>
+public sealed class Daemon : IAsyncLifetime
+{
+    public const int DevicePort = 27700, AmrPort = 27701, DirectAccessMinPort = 27710;
+    public static readonly string Journal = Path.Combine(Path.GetTempPath(), $"cenc-test-{Guid.NewGuid():N}.db");
+
+    public IHost Host { get; private set; } = null!;
+
+    public IConfiguration Configuration => Host.Services.GetRequiredService<IConfiguration>();
+
+    public ApplicationDbContext NewContext() =>
+        new(Host.Services.GetRequiredService<Microsoft.EntityFrameworkCore.DbContextOptions<ApplicationDbContext>>(), new DefaultClock());
+
+    public async Task InitializeAsync()
+    {
+        Database.Create("cenc_daemontest");
+        Host = Program.Build(new[]
+        {
+            $"--ConnectionStrings:ApplicationDb={Database.ConnectionString("cenc_daemontest")}",
+            $"--CENC:Device:ServerPort={DevicePort}",
+            $"--CENC:Amr:ServerPort={AmrPort}",
+            "--CENC:Device:DirectAccess:Enabled=true",
+            $"--CENC:Device:DirectAccess:MinimalPortNumber={DirectAccessMinPort}",
+            "--CENC:Monitor:Enabled=true",
+            $"--DaemonLoggin:SqliteConnectionString=Data Source={Journal}",
+        });
+        await Host.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token);
+        Host.Dispose();
+    }
+
+    public static async Task<TcpClient> Connect(int port)
+    {
+        var client = new TcpClient();
+        await client.ConnectAsync("127.0.0.1", port);
+        return client;
+    }
+}
+
+[CollectionDefinition(nameof(Daemon))]
+public class DaemonCollection : ICollectionFixture<Daemon>
+{
+}
+
+[Collection(nameof(Daemon))]
+public class StartTests
+{
+    private readonly Daemon _daemon;
+
+    public StartTests(Daemon daemon) => _daemon = daemon;
+
+    [Fact]
+    public async Task Both_servers_accept_connections_and_the_schema_holds_the_seed()
+    {
+        using (await Daemon.Connect(Daemon.DevicePort))
+        using (await Daemon.Connect(Daemon.AmrPort))
+        {
+        }
+        await using var db = _daemon.NewContext();
+        Assert.True(db.Users.Any(u => u.UserName == "admin"));
+        Assert.Equal(0, db.DeviceConnectionStateTemps.Count());
+    }
+}
