@@ -24,9 +24,9 @@ public class CENCDaemonSettings
     {
         public int ServerPort { get; set; }
         /// <summary>
-        /// INF4 key (16 bytes, base64 in the configuration).
+        /// INF4 key (16 bytes).
         /// </summary>
-        public byte[] AuthKey { get; set; } = new byte[16];
+        public byte[] AuthKey { get; set; } = Array.Empty<byte>();
         public bool AutoregistrationEnabled { get; set; }
         public DirectAccessSettings DirectAccess { get; set; } = new();
         public int InactiveToIdleTimeoutSeconds { get; set; }

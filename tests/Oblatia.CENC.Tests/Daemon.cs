@@ -48,6 +48,17 @@ public sealed class Daemon : IAsyncLifetime
         Host.Dispose();
     }
 
+    /// <summary>
+    /// Waits until the condition holds; false when it does not within the time.
+    /// </summary>
+    public static async Task<bool> Until(Func<bool> condition, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(200))
+            if (condition())
+                return true;
+        return condition();
+    }
+
     public static async Task<TcpClient> Connect(int port)
     {
         var client = new TcpClient();
