@@ -288,7 +288,7 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
             session.Logout();
 
             //закрываем все DAC подключения инициированные данным подключением
-            var dacBindeds = _sessionsTable.Sessions.Where(x => x.DacSocket?.MessageAwaiterId == session.Id);
+            var dacBindeds = _sessionsTable.Sessions.Where(x => x.DacSocket?.MessageAwaiterId == session.Connection.Id);
             foreach (var dacBinded in dacBindeds)
                 try
                 {
