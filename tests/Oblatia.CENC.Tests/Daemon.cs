@@ -14,10 +14,25 @@ namespace Oblatia.CENC.Tests;
 /// <summary>
 /// The daemon as Program builds it, on its own database, ports and journal.
 /// </summary>
-public sealed class Daemon : IAsyncLifetime
+public class Daemon : IAsyncLifetime
 {
     public const int DevicePort = 27700, AmrPort = 27701, DirectAccessMinPort = 27710;
     public static readonly string Journal = Path.Combine(Path.GetTempPath(), $"cenc-test-{Guid.NewGuid():N}.db");
+
+    private readonly string _database;
+    private readonly string[] _settings;
+
+    public Daemon() : this("cenc_daemontest", DevicePort, AmrPort,
+        "--CENC:Device:DirectAccess:Enabled=true", $"--CENC:Device:DirectAccess:MinimalPortNumber={DirectAccessMinPort}",
+        "--CENC:Monitor:Enabled=true")
+    {
+    }
+
+    protected Daemon(string database, int devicePort, int amrPort, params string[] settings)
+    {
+        _database = database;
+        _settings = settings.Concat(new[] { $"--CENC:Device:ServerPort={devicePort}", $"--CENC:Amr:ServerPort={amrPort}" }).ToArray();
+    }
 
     public IHost Host { get; private set; } = null!;
 
@@ -28,17 +43,19 @@ public sealed class Daemon : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Database.Create("cenc_daemontest");
-        Host = Program.Build(new[]
+        var options = Database.Create(_database);
+        await using (var db = new ApplicationDbContext(options, new DefaultClock()))
         {
-            $"--ConnectionStrings:ApplicationDb={Database.ConnectionString("cenc_daemontest")}",
-            $"--CENC:Device:ServerPort={DevicePort}",
-            $"--CENC:Amr:ServerPort={AmrPort}",
-            "--CENC:Device:DirectAccess:Enabled=true",
-            $"--CENC:Device:DirectAccess:MinimalPortNumber={DirectAccessMinPort}",
-            "--CENC:Monitor:Enabled=true",
+            // For the monitor's cleaner: one record past the kept age, one within it.
+            db.ConnectionSessions.Add(new() { ConnectionId = Guid.NewGuid(), DeviceId = -1, Created = DateTime.Now.AddDays(-40) });
+            db.ConnectionSessions.Add(new() { ConnectionId = Guid.NewGuid(), DeviceId = -2, Created = DateTime.Now.AddDays(-20) });
+            await db.SaveChangesAsync();
+        }
+        Host = Program.Build(_settings.Concat(new[]
+        {
+            $"--ConnectionStrings:ApplicationDb={Database.ConnectionString(_database)}",
             $"--DaemonLoggin:SqliteConnectionString=Data Source={Journal}",
-        });
+        }).ToArray());
         await Host.StartAsync();
     }
 
