@@ -46,9 +46,8 @@ namespace Oblatia.CENC.Application
                 {
                     
                 }
-                // The delay ignores stoppingToken, so shutdown can wait up to a minute for the
-                // loop to notice cancellation.
-                await Task.Delay(60000);
+                // Cancelled with stoppingToken, so shutdown does not wait for the minute to end.
+                await Task.Delay(60000, stoppingToken);
             }
         }
 

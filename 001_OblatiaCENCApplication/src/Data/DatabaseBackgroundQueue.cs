@@ -175,7 +175,7 @@ public class DatabasePooler : BackgroundService
                     ApplicationDbContext.ATIDPool.Fill(db, null!);
                     if (_settings.Device.DirectAccess.Enabled)
                         ApplicationDbContext.DirectAccessPortsPool.Fill(db, directAccess);
-                }, stoppingToken);
+                }, stoppingToken).WaitAsync(stoppingToken);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
