@@ -74,7 +74,8 @@ namespace Oblatia.CENC.Application.Connections
         }
         /// <summary>
         /// Runs receiving and sending concurrently. Whichever finishes, it waits for both, then
-        /// completes the reader side with any error and disposes the socket.
+        /// completes both pipe sides with any error, disposes the socket and marks the connection
+        /// closed.
         /// </summary>
         private async Task Run()
         {
