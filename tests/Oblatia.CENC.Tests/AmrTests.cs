@@ -92,7 +92,7 @@ public class AmrTests
     [Fact]
     public async Task Rdjournal_reads_back_the_journal_of_a_period()
     {
-        var from = Seconds(DateTime.Now) - 2;
+        var from = Seconds(DateTime.UtcNow) - 2; // the daemon adds the local offset
         using var amr = await LogOn();
         var lines = Encoding.ASCII.GetString(Body(await amr.Request(AmrMessageType.RDJOURNAL, (byte)JournalCode.AMR, from, from + 3600)));
         Assert.Contains("Received message : LOGON", lines);

@@ -128,7 +128,8 @@ public class DeviceTests
         var id = db.Devices.Single(d => d.SerialNumber == "LST123456789012345").ID;
         var serial = new BigInteger(123456789012345).ToByteArray(isUnsigned: true, isBigEndian: true);
         var lst = new[] { (byte)serial.Length }.Concat(serial).ToArray();
-        await Task.Delay(1000);
+        // The INF's own update of the row (which clears LastGap) comes first.
+        Assert.True(await Daemon.Until(() => _daemon.NewContext().DeviceTags.Any(t => t.DeviceId == id)));
 
         await device.Send(DeviceMessageType.LST, lst);
         Assert.Equal(DeviceMessageType.ACK4, (await device.Receive())!.Type);
