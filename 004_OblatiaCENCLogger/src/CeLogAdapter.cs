@@ -13,13 +13,15 @@ public partial class CELogAdapter : ICeLogger
     private readonly ILogger JRNL_ERRORS;
     private readonly ILogger JRNL_AMR_LOG;
     private readonly ILogger JRNL_DEV_LOG;
+    private readonly ICeLoggerConfiguration _config;
 
     /// <summary>
     /// Category names must stay in step with LogInDb.GetJournalCode, which maps stored logger names
     /// back to journals.
     /// </summary>
-    public CELogAdapter(ILoggerFactory loggerFactory)
+    public CELogAdapter(ILoggerFactory loggerFactory, ICeLoggerConfiguration config)
     {
+        _config = config;
         JRNL_START = loggerFactory.CreateLogger("CENC.Start");
         JRNL_CONFIG = loggerFactory.CreateLogger("CENC.Config");
         JRNL_ERRORS = loggerFactory.CreateLogger("CENC.Errors");

@@ -24,11 +24,11 @@ public sealed class AmrClient : IDisposable
         _stream = client.GetStream();
     }
 
-    public static async Task<AmrClient> Connect() => new(await Daemon.Connect(Daemon.AmrPort));
+    public static async Task<AmrClient> Connect(int port = Daemon.AmrPort) => new(await Daemon.Connect(port));
 
-    public static async Task<AmrClient> LogOn(string name = "admin", string password = "admin")
+    public static async Task<AmrClient> LogOn(string name = "admin", string password = "admin", int port = Daemon.AmrPort)
     {
-        var client = await Connect();
+        var client = await Connect(port);
         Assert(await client.Request(AmrMessageType.LOGON, $"{name}\0{password}"), AmrMessageType.ACK);
         return client;
     }

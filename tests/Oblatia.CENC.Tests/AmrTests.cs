@@ -16,9 +16,9 @@ public class AmrTests
 
     public AmrTests(Daemon daemon) => _daemon = daemon;
 
-    private static uint Seconds(DateTime time) => (uint)(time - Epoch).TotalSeconds;
+    public static uint Seconds(DateTime time) => (uint)(time - Epoch).TotalSeconds;
 
-    private static byte[] Body(Application.Messages.AmrMessage ack)
+    public static byte[] Body(Application.Messages.AmrMessage ack)
     {
         Assert.Equal(AmrMessageType.ACK, ack.Type);
         return ack.AppLevelPayload[2..].ToArray();

@@ -17,7 +17,7 @@ namespace Oblatia.CENC.Tests;
 public class Daemon : IAsyncLifetime
 {
     public const int DevicePort = 27700, AmrPort = 27701, DirectAccessMinPort = 27710;
-    public static readonly string Journal = Path.Combine(Path.GetTempPath(), $"cenc-test-{Guid.NewGuid():N}.db");
+    public readonly string Journal = Path.Combine(Path.GetTempPath(), $"cenc-test-{Guid.NewGuid():N}.db");
 
     private readonly string _database;
     private readonly string[] _settings;

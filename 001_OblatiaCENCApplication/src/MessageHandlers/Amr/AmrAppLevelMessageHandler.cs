@@ -658,7 +658,7 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
             result.AddRange(BitConverter.GetBytes((ushort)device.LastConfigurationChange.Millisecond));
             result.AddRange(BitConverter.GetBytes(device.ATID));
             result.AddRange(BitConverter.GetBytes(device.SystemAddress));
-            result.AddRange(BitConverter.GetBytes(device.DirectAccessPort!.Value));
+            result.AddRange(BitConverter.GetBytes(device.DirectAccessPort.GetValueOrDefault()));
             result.AddRange(Encoding.ASCII.GetBytes(device.SerialNumber + "\0"));
             result.AddRange(Encoding.ASCII.GetBytes(device.DeviceType!.TypeName + "\0"));
 
