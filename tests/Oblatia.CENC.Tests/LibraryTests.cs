@@ -22,6 +22,8 @@ public class LibraryTests
         // The signing key is the host's to set; HS256 wants at least 256 bits.
         AuthOptions.Key = "test-signing-key-of-at-least-32-bytes";
         await using var db = NewContext();
+        db.Users.RemoveRange(db.Users); // the first user registers on an empty table
+        await db.SaveChangesAsync();
         var auth = new WebAuthService(db);
 
         var user = await auth.Register("alice", "Alice@example.org", "secret1");
@@ -36,6 +38,11 @@ public class LibraryTests
         Assert.False(await auth.ChangePassword(user!.ID, "12345"));
         Assert.True(await auth.ChangePassword(user.ID, "123456"));
         Assert.NotNull(await auth.Login("alice@example.org", "123456"));
+
+        // Passwords of the same length that differ in letters outside ASCII are told apart.
+        Assert.NotNull(await auth.Register("boris", "boris@example.org", "пароль"));
+        Assert.Null(await auth.Login("boris@example.org", "секрет"));
+        Assert.NotNull(await auth.Login("boris@example.org", "пароль"));
     }
 
     [Fact]

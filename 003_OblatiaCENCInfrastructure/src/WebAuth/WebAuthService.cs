@@ -16,6 +16,8 @@ namespace Oblatia.CENC.Infrastructure.WebAuth
     public class WebAuthService : IUserAuthService
     {
         private readonly ApplicationDbContext _dbContext;
+        // One registration at a time reads the largest ATID and saves the next one.
+        private static readonly SemaphoreSlim _registrationLock = new(1, 1);
 
         public WebAuthService(ApplicationDbContext dbContext)
         {
@@ -28,7 +30,7 @@ namespace Oblatia.CENC.Infrastructure.WebAuth
 
             List<Claim> claims = new()
             {
-                    new Claim("userame", user.UserName),
+                    new Claim("username", user.UserName),
                     new Claim("role", user.Role!.Name),
                     new Claim(ClaimsIdentity.DefaultNameClaimType, user.UserName),
                     new Claim(ClaimsIdentity.DefaultRoleClaimType, user.Role.Name),
@@ -54,7 +56,7 @@ namespace Oblatia.CENC.Infrastructure.WebAuth
             if (user == null)
                 return null;
 
-            byte[] passBytesHash = HashGenerator.GenerateHash(Encoding.ASCII.GetBytes(Password));
+            byte[] passBytesHash = HashGenerator.GenerateHash(Encoding.UTF8.GetBytes(Password));
             if (!CryptographicOperations.FixedTimeEquals(passBytesHash, user.UserPasswordHash!))
                 return null;
 
@@ -74,23 +76,31 @@ namespace Oblatia.CENC.Infrastructure.WebAuth
         {
             email = email.ToLowerInvariant();
 
-            /* Not unique Username AND Email */
-            if (await _dbContext.Users.AnyAsync(u => u.UserName == userName || u.Email == email).ConfigureAwait(false))
-                return null;
-
-            byte[] passwordHash = HashGenerator.GenerateHash(Encoding.ASCII.GetBytes(password));
-
-            var user = _dbContext.Users.Add(new User
+            await _registrationLock.WaitAsync().ConfigureAwait(false);
+            try
             {
-                UserName = userName,
-                Email = email,
-                UserPasswordHash = passwordHash,
-                ATID = _dbContext.Users.Max(u => u.ATID) + 1,
-                Role = _dbContext.Roles.FirstOrDefault(r => r.Name == "user")
-            });
+                /* Not unique Username AND Email */
+                if (await _dbContext.Users.AnyAsync(u => u.UserName == userName || u.Email == email).ConfigureAwait(false))
+                    return null;
 
-            await _dbContext.SaveChangesAsync().ConfigureAwait(false);
-            return user.Entity;
+                byte[] passwordHash = HashGenerator.GenerateHash(Encoding.UTF8.GetBytes(password));
+
+                var user = _dbContext.Users.Add(new User
+                {
+                    UserName = userName,
+                    Email = email,
+                    UserPasswordHash = passwordHash,
+                    ATID = !_dbContext.Users.Any() ? 0 : _dbContext.Users.Max(u => u.ATID) + 1,
+                    Role = _dbContext.Roles.FirstOrDefault(r => r.Name == "user")
+                });
+
+                await _dbContext.SaveChangesAsync().ConfigureAwait(false);
+                return user.Entity;
+            }
+            finally
+            {
+                _registrationLock.Release();
+            }
         }
 
         public async Task<bool> ChangePassword(int id, string password)
@@ -102,7 +112,7 @@ namespace Oblatia.CENC.Infrastructure.WebAuth
 
             if (user == null) return false;
 
-            byte[] passwordHash = HashGenerator.GenerateHash(Encoding.ASCII.GetBytes(password));
+            byte[] passwordHash = HashGenerator.GenerateHash(Encoding.UTF8.GetBytes(password));
             user.Token = "";
             user.UserPasswordHash = passwordHash;
             _dbContext.Entry(user).State = EntityState.Modified;
