@@ -51,12 +51,16 @@ public class DeviceTests
         await old.Send(DeviceMessageType.INF2, clock.Concat(Encoding.ASCII.GetBytes("ACME,SN-INF2,Meter2")).ToArray());
         Assert.Equal(DeviceMessageType.ACK, (await old.Receive(30000))!.Type);
 
-        var zone = new byte[17].Concat(new byte[] { 0, 30, 12, 13, 12, 26 }).Concat(BitConverter.GetBytes((ushort)300));
+        // Time zone: bias, standard date 25.10 03:00:05 (second, minute, hour, day, month), the rest zero.
+        var zone = new byte[] { 0, 0, 5, 0, 3, 25, 10 }.Concat(new byte[10]).Concat(new byte[] { 0, 30, 12, 13, 12, 26 }).Concat(BitConverter.GetBytes((ushort)300));
+        var inf3Payload = zone.Concat(Encoding.ASCII.GetBytes("ACME,SN-INF3,Meter3,1.1")).ToArray();
         using var inf3 = await DeviceClient.Connect();
-        await inf3.Send(DeviceMessageType.NAK3, zone.Concat(Encoding.ASCII.GetBytes("ACME,SN-INF3,Meter3,1.1")).ToArray());
+        await inf3.Send(DeviceMessageType.NAK3, inf3Payload);
         var ack3 = await inf3.Receive(30000);
         Assert.Equal(DeviceMessageType.ACK3, ack3!.Type);
         Assert.Equal(db.Devices.Single(d => d.SerialNumber == "SN-INF3").SystemAddress, BitConverter.ToUInt32(ack3.AppLevelPayload.Span[2..]));
+        var standard = new InfParser().ParseRequestInf(DeviceMessageType.NAK3, inf3Payload).TimeZone.StandardDate;
+        Assert.Equal((3, 0, 5, 25, 10), (standard.Hour, standard.Minute, standard.Second, standard.Day, standard.Month));
 
         using var shortInf = await DeviceClient.Connect();
         await shortInf.Send(DeviceMessageType.INF, new byte[] { 5, 0, 0 });
@@ -191,17 +195,30 @@ public class DeviceTests
     [Fact]
     public async Task Disconnection_stores_its_time_and_the_traffic()
     {
-        int id;
-        using (var device = await DeviceClient.Connect())
+        async Task<int> Goodbye(string serialNumber)
         {
-            await device.Register("SN-BYE");
+            using var device = await DeviceClient.Connect();
+            await device.Register(serialNumber);
             await using var db = _daemon.NewContext();
-            id = db.Devices.Single(d => d.SerialNumber == "SN-BYE").ID;
+            return db.Devices.Single(d => d.SerialNumber == serialNumber).ID;
         }
-        Assert.True(await Daemon.Until(() =>
+        bool Stored(int id)
         {
             var row = _daemon.NewContext().Devices.Single(d => d.ID == id);
             return row.LastDisconnectionTime != null && row.TotalReceived > 0 && row.TotalSend > 0;
-        }));
+        }
+        var id = await Goodbye("SN-BYE");
+        Assert.True(await Daemon.Until(() => Stored(id)));
+
+        // The server drops the daemon's database connections: the statistics batch that meets the
+        // dropped connection is lost, the next ones are stored.
+        await using (var admin = _daemon.NewContext())
+            await admin.Database.ExecuteSqlRawAsync(
+                "SELECT pg_terminate_backend(pid) FROM pg_stat_activity WHERE datname = current_database() AND pid <> pg_backend_pid()");
+        Npgsql.NpgsqlConnection.ClearAllPools();
+        await Goodbye("SN-LOST");
+        await Task.Delay(2000);
+        id = await Goodbye("SN-BACK");
+        Assert.True(await Daemon.Until(() => Stored(id)));
     }
 }

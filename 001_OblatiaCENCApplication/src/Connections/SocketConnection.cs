@@ -189,12 +189,16 @@ namespace Oblatia.CENC.Application.Connections
 
                 // Make sure we have no cancellation token on FlushAsync since there's no reason to.
                 var flushTask = Input.FlushAsync();
+                // The flush result is read once: awaited when pending, else taken as it is.
+                FlushResult result;
                 if (!flushTask.IsCompleted)
                 {
-                    await flushTask.ConfigureAwait(false);
+                    result = await flushTask.ConfigureAwait(false);
                 }
-
-                var result = flushTask.Result;
+                else
+                {
+                    result = flushTask.Result;
+                }
 
                 // We canceled in the middle of applying back pressure
                 // or if the consumer is done

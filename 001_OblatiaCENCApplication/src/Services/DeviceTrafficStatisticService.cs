@@ -14,7 +14,7 @@ namespace Oblatia.CENC.Application.Services
 {
     /// <summary>
     /// Buffers per-device traffic increments and writes them in batches over one long-lived
-    /// database connection.
+    /// database connection, opened again after the server dropped it.
     /// </summary>
     public class DeviceTrafficStatisticService : BackgroundService
     {
@@ -95,6 +95,9 @@ namespace Oblatia.CENC.Application.Services
                 return;
             try
             {
+                // A connection that the server dropped is closed by then, and is opened again here.
+                if (dbConnection.State != System.Data.ConnectionState.Open)
+                    await dbConnection.OpenAsync();
                 // One parameterised UPDATE per item; increments add to the stored totals, so a
                 // repeated device id in a batch is applied twice.
                 var requests = items.Select((x, i) =>

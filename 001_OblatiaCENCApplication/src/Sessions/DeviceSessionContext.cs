@@ -198,8 +198,8 @@ namespace Oblatia.CENC.Application.Sessions
 
 
         /// <summary>
-        /// Snapshot for storage; endpoints are shown as IPv4 when the socket reports an IPv4-mapped
-        /// IPv6 address.
+        /// Snapshot for storage, tags copied so later reports do not change it while it is written;
+        /// endpoints are shown as IPv4 when the socket reports an IPv4-mapped IPv6 address.
         /// </summary>
         public DeviceData CreateDeviceDto() => new DeviceData
         {
@@ -212,7 +212,7 @@ namespace Oblatia.CENC.Application.Sessions
             AuthKey = CryptoInfo.Key,
             CryptoAlgorithmCode = (byte)(CryptoInfo.Chipher is XTEA ? 1 : 0),
             DeviceDateTime = DeviceTimeReceivedInINF,
-            DeviceTags = DeviceTags,
+            DeviceTags = new Dictionary<InfTags, string>(DeviceTags),
             DeviceTypeId = DeviceTypeId,
             DirectAccessPort = DirectAccessPort,
             DisconnectionTimeout = DisconnectionTimeout,
@@ -235,10 +235,11 @@ namespace Oblatia.CENC.Application.Sessions
             ATID = device.ATID;
             SerialNumber = device.SerialNumber;
             SystemAddress = device.SystemAddress;
-            // This writes into the current CryptoInfo, which may be the shared static default.
+            // A session still on the shared static default gets its own CryptoInfo first.
+            if (CryptoInfo == _defaultCryptoInfo)
+                CryptoInfo = new CryptoInfo();
             CryptoInfo.Key = device.AuthKey;
-            // The cipher is built from AuthKey, not from device.AuthKey stored just above.
-            CryptoInfo.Chipher = device.CryptoAlgorithmCode == 1 ? new XTEA(AuthKey) : new NullChipher();
+            CryptoInfo.Chipher = device.CryptoAlgorithmCode == 1 ? new XTEA(device.AuthKey) : new NullChipher();
             DeviceTags = device.DeviceTags;
             DeviceTypeId = device.DeviceTypeId;
             DirectAccessPort = device.DirectAccessPort;

@@ -74,7 +74,8 @@ public class InfParser
             MessageTags = tags,
             ProtocolVersion = protocolVersion,
             DeviceConnectionControllTimeInSeconds = sessionTime,
-            Time = time
+            Time = time,
+            TimeZone = timeZone
         };
     }
 
@@ -248,8 +249,8 @@ public class InfParser
 
         // The date read after the standard bias is stored as DaylightDate and the first one as
         // StandardDate; both carry a year of 0.
-        deviceTimeZone.DaylightDate = new CencTime(stndrt_sec, stndrt_min, stndrt_hour, stndrt_day, stndrt_mon, 0);
-        deviceTimeZone.StandardDate = new CencTime(sec, min, hour, day, mon, 0);
+        deviceTimeZone.DaylightDate = new CencTime(stndrt_hour, stndrt_min, stndrt_sec, stndrt_day, stndrt_mon, 0);
+        deviceTimeZone.StandardDate = new CencTime(hour, min, sec, day, mon, 0);
         deviceTimeZone.isFirstHourLost = isFirstHourLost;
 
         deviceCencTime = HandleDeviceTimeDefault(appLevelPayload, ref offset);

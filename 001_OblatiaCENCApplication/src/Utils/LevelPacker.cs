@@ -63,11 +63,12 @@ public static class LevelPacker
         var chipher = packet.CryptoInfo.Chipher;
 
         // Sizes the random padding so the plaintext (data, nonce, length, hash) lines up with the
-        // cipher key length; the nonce is four bytes plus that remainder.
-        long restSizeInBytes = (packet.LenghtInBytes + // весь пакет
+        // cipher key length; the nonce is four bytes plus what the rest lacks of a whole block.
+        long restSizeInBytes = (dataToPack.Length + // весь пакет
                                     sizeof(short) + // 2 байта информации о длине содержимой информации
                                     sizeof(int) + // Нонс
                                     cryptoHash.HashLen) % (long)(uint)chipher.KeyLen; // 20 байт для SHA1
+        restSizeInBytes = (chipher.KeyLen - restSizeInBytes) % chipher.KeyLen;
 
         var bytesToSendList = new List<byte>(dataToPack);
         var nonce = new byte[sizeof(int) + restSizeInBytes];

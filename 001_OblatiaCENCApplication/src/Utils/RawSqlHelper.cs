@@ -13,7 +13,7 @@ public static class RawSqlHelper
     {
         var conn = db.Database.GetDbConnection();
 
-        var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
 
         cmd.CommandText = sqlCommand;
         cmd.CommandType = System.Data.CommandType.Text;

@@ -91,8 +91,8 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
                     AmrErrorCode.INVALID_INPUT_PARAMETERS));
             }
 
-            return new DefaultResponseMessageResult<AmrMessage>(message.CreateNAK(session,
-                AmrErrorCode.INVALID_INPUT_PARAMETERS));
+            // Only a message that must get no response reaches here.
+            return DefaultNoResponseResult.Instance;
         }
 
         private async Task<AmrMessage> OnDac(AmrSessionContext session, AmrMessage message)
@@ -524,7 +524,7 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
         {
             AmrMessage? error = null;
             if (message.AppLevelPayload.IsEmpty)
-                error = AmrMessageCreator.AMRCreateNak(message, AmrErrorCode.INVALID_REQUEST);
+                return Task.FromResult(AmrMessageCreator.AMRCreateNak(message, AmrErrorCode.INVALID_REQUEST));
             if (session.User.Role.Name != "admin")
                 error = AmrMessageCreator.AMRCreateNak(message, AmrErrorCode.ACCESS_DENIED);
             ServerRegisters regId = (ServerRegisters)message.AppLevelPayload.Span[0];
@@ -545,7 +545,12 @@ namespace Oblatia.CENC.Application.MessageHandlers.Amr
 
         private AmrMessage OnWrRegJurnlsDepth(AmrMessage message)
         {
-            JournalDepthRegisterRecord rec = new JournalDepthRegisterRecord();
+            var payload = message.AppLevelPayload.Span[_regWriteOffset..];
+            JournalDepthRegisterRecord rec = new JournalDepthRegisterRecord
+            {
+                JournalCode = (JournalCode)payload[0],
+                Depth = BitConverter.ToUInt32(payload[1..])
+            };
             if (_journalDepthRegisterService.Write(rec))
             {
                 return AmrMessageCreator.AMRCreateACK(message);
