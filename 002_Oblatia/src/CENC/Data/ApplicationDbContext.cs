@@ -367,7 +367,7 @@ namespace CENC.Data
 
         /// <summary>
         /// Copies changed scalar fields from the DTO, upserts the reported tags, then clears the
-        /// LastGap tag. Exceptions are swallowed, so callers do not see failures.
+        /// LastGap tag. Exceptions reach the caller.
         /// </summary>
         public async Task UpdateDeviceInfo(DeviceData dto)
         {
@@ -490,6 +490,8 @@ namespace CENC.Data
             }
             catch (Exception)
             {
+                // The caller sees the failure; the daemon's queue worker journals it.
+                throw;
             }            
         }
     }

@@ -25,10 +25,10 @@ namespace Oblatia.CENC.Data
 
         public override T Get(int timeout = -1)
         {
-            int Start = Environment.TickCount;
-            // Timeout.Infinite (-1) maps to int.MaxValue so the loop never gives up; otherwise the
+            long Start = Environment.TickCount64;
+            // Timeout.Infinite (-1) maps to long.MaxValue so the loop never gives up; otherwise the
             // deadline is timeout milliseconds after the first tick reading.
-            int WaitUntil = (timeout == Timeout.Infinite) ? int.MaxValue : (Start + timeout);
+            long WaitUntil = (timeout == Timeout.Infinite) ? long.MaxValue : (Start + timeout);
 
             T item;
             while (!_pool.TryDequeue(out item))
@@ -38,7 +38,7 @@ namespace Oblatia.CENC.Data
                 Thread.Sleep(100);
                 // Start is reused as the current time, so the loop ends once the clock reaches
                 // WaitUntil; the pool is polled every 100 ms.
-                Start = Environment.TickCount;
+                Start = Environment.TickCount64;
             }
 
             return item;
@@ -146,7 +146,7 @@ FROM (
         UNION 
     (SELECT {context.minPort - 1} as ""DirectAccessPort"") 
         UNION 
-    (SELECT t.num as ""DirectAccessPort"" FROM unnest(array[{string.Join(',',context.excluedPorts)}]) as t(num))) as t1
+    (SELECT t.num as ""DirectAccessPort"" FROM unnest(array[{string.Join(',',context.excluedPorts)}]::integer[]) as t(num))) as t1
 LEFT JOIN ""Devices"" as t2 
 ON (
     t1.""DirectAccessPort""+1 = t2.""DirectAccessPort"" 
@@ -169,10 +169,11 @@ WHERE
                 foreach(long da_port in dapNums)
                 {
                     // Out-of-range results still enqueue 0 so the round counts toward capacity;
-                    // the cursor then triggers the wrap on the next pass.
+                    // the cursor then triggers the wrap on the next pass. An excluded port is
+                    // skipped, and the next search starts after it.
                     if(da_port > ushort.MaxValue || da_port < context.minPort)
                         _pool.Enqueue(0);
-                    else
+                    else if (!context.excluedPorts.Contains((ushort)da_port))
                         _pool.Enqueue((ushort)(da_port));
                     _lastDirectAccessPort = da_port;
                 }
