@@ -14,8 +14,7 @@ public class LogInDb
     public string? Logger { get; set; }
 
     /// <summary>
-    /// Names match CELogAdapter's categories. "CENC.Start", "CENC.Config" and unknown names all map
-    /// to START.
+    /// Names match CELogAdapter's categories. "CENC.Start" and unknown names map to START.
     /// </summary>
     public JournalCode GetJournalCode()
     {
@@ -24,6 +23,7 @@ public class LogInDb
             "CENC.Device" => JournalCode.DEVICES,
             "CENC.Amr" => JournalCode.AMR,
             "CENC.Errors" => JournalCode.ERRORS,
+            "CENC.Config" => JournalCode.CONFIG,
             _ => JournalCode.START,
         };
     }

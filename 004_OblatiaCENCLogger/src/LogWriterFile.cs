@@ -60,7 +60,8 @@ internal class LogWriterFile : ICELoggerWriter
                             File.Delete($"{filePath}.{i}");
                         }
 
-                    File.Copy(filePath, filePath + ".1");
+                    // Overwrites .1, which is left in place when no copies are configured.
+                    File.Copy(filePath, filePath + ".1", true);
                     File.Delete(filePath);
                     fI.Delete();
                 }
