@@ -216,8 +216,9 @@ public class DeviceTests
             await admin.Database.ExecuteSqlRawAsync(
                 "SELECT pg_terminate_backend(pid) FROM pg_stat_activity WHERE datname = current_database() AND pid <> pg_backend_pid()");
         Npgsql.NpgsqlConnection.ClearAllPools();
-        await Goodbye("SN-LOST");
-        await Task.Delay(2000);
+        var lost = await Goodbye("SN-LOST");
+        await Daemon.Until(() => _daemon.NewContext().Devices.Single(d => d.ID == lost).LastDisconnectionTime != null);
+        await Task.Delay(1500); // the statistics service takes its queue every 500 ms
         id = await Goodbye("SN-BACK");
         Assert.True(await Daemon.Until(() => Stored(id)));
     }
